@@ -191,6 +191,7 @@ namespace LRDashboard_Converter
                                 catch (Exception e)
                                 {
                                     Console.WriteLine(e.Message);
+                                    data.CommandText = null;
                                 }
                             }
                             tnx.Commit();
