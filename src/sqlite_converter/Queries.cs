@@ -134,7 +134,7 @@ namespace LRDashboard_Converter
 
                 // gotta do some magic to get the columns so we can do them again later
                 List<string> columns = new List<string>();
-                List<List<string>> records = new List<List<string>>();
+                List<List<object>> records = new List<List<object>>();
 
                 using (SQLiteDataReader rdr = cmd.ExecuteReader())
                 {
@@ -149,11 +149,11 @@ namespace LRDashboard_Converter
                     // get all the records
                     while (rdr.Read())
                     {
-                        List<string> rowData = new List<string>();
+                        List<object> rowData = new List<object>();
 
                         for (int i = 0; i < rdr.FieldCount; i++)
                         {
-                            rowData.Add(rdr.GetValue(i).ToString());
+                            rowData.Add(rdr.GetValue(i));
                         }
 
                         records.Add(rowData);

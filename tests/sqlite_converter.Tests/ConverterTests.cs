@@ -56,7 +56,7 @@ namespace LRDashboard_Converter.Tests
         public void ConvertsTheCatalogTablesWithTheirIndexes()
         {
             using (SQLiteConnection db = Convert(@"
-                INSERT INTO Adobe_images VALUES (1, 'A1', '2020-05-01T10:00:00', 'RAW'), (2, 'A2', '2021-06-02T11:00:00', 'JPG');
+                INSERT INTO Adobe_images VALUES (1, 'A1', '2020-05-01T10:00:00', 'RAW'), (2, 'A2', '2021-06-02T11:00:00', 'JPG'), (3, 'A3', NULL, x'00ff');
                 INSERT INTO AgHarvestedExifMetadata VALUES (10, 1, 2.8, 30, 100, 20), (11, 2, 5.6, 31, 400, 21);
                 INSERT INTO AgInternedExifLens VALUES (20, 'ef50', 'EF50mm f/1.8'), (21, 'ef85', 'EF85mm f/1.4');
                 INSERT INTO AgInternedExifCameraModel VALUES (30, 'r5', 'Canon EOS R5'), (31, 'z6', 'Nikon Z 6');"))
@@ -68,6 +68,9 @@ namespace LRDashboard_Converter.Tests
                     JOIN AgInternedExifCameraModel c ON c.id_local = e.cameraModelRef WHERE e.id_local = 11"));
                 Assert.Equal("2", Scalar(db, "SELECT count(*) FROM AgHarvestedExifMetadata e JOIN Adobe_images i ON i.id_local = e.image"));
                 Assert.Equal("8", Scalar(db, "SELECT count(*) FROM sqlite_master WHERE type = 'index' AND name LIKE 'index_%'"));
+                // NULLs, numbers and blobs keep their types
+                Assert.Equal("null|blob|00FF", Scalar(db, "SELECT typeof(captureTime) || '|' || typeof(fileFormat) || '|' || hex(fileFormat) FROM Adobe_images WHERE id_local = 3"));
+                Assert.Equal("real|integer", Scalar(db, "SELECT typeof(aperture) || '|' || typeof(isoSpeedRating) FROM AgHarvestedExifMetadata WHERE id_local = 10"));
             }
         }
 
