@@ -125,11 +125,11 @@ namespace LRDashboard_Converter
             cmd.ExecuteNonQuery();
         }
 
-        public void extractAndLoad(SQLiteConnection db, SQLiteConnection targetDb, string table)
+        public void extractAndLoad(SQLiteConnection sourceDb, SQLiteConnection targetDb, string table)
         {
-            using (SQLiteCommand cmd = new SQLiteCommand(db))
+            using (SQLiteCommand cmd = new SQLiteCommand(sourceDb))
             {
-                db.Open();
+                sourceDb.Open();
                 cmd.CommandText = "SELECT * FROM " + table;
 
                 // gotta do some magic to get the columns so we can do them again later
@@ -202,7 +202,7 @@ namespace LRDashboard_Converter
                     }
                 }
 
-                db.Close();
+                sourceDb.Close();
             }
         }
     }
